@@ -902,6 +902,7 @@ namespace ParameterDispatcher
 			PCMVerb root = null;
 
 			root = new PCMVerb(resourceManager.GetString("selectSG"));
+			root.Popup += new PCMVerbEventHandler(RootVerb_Popup);
 			pcmVerbs.Add(root);
 
 			// The choice labels mark the active group with "  [Active]". When the selection is 2,
