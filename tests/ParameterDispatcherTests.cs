@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,7 +7,6 @@ using DRAVEVIO.PCM.Communication;
 using DRAVEVIO.PCM.Data;
 using DRAVEVIO.PCM.PCMInterfaces;
 using DRAVEVIO.PCM.PCMInterfaces.Communication;
-using DRAVEVIO.PCM.PCMInterfaces.Data.ParameterDataServer;
 using DRAVEVIO.PCM.PCMInterfaces.Tools.PST;
 using DRAVEVIO.PCM.Utility.Exceptions;
 using Example;
