@@ -48,37 +48,36 @@ namespace DRAVEVIO.PCM.Data
 	/// </summary>
 	public class DatabaseParameter : IParameter, IEditedParameter
 	{
+		private string storedValue;
+		private string editedValue;
+
 		public DatabaseParameter(string value, ParameterTypeData typeData)
 		{
-			StoredValue = value;
-			EditedValue = value;
+			storedValue = value;
+			editedValue = value;
 			TypeData = typeData;
 		}
-
-		public string StoredValue { get; private set; }
-
-		public string EditedValue { get; private set; }
 
 		public ParameterTypeData TypeData { get; private set; }
 
 		object IParameter.GetValue()
 		{
-			return StoredValue;
+			return storedValue;
 		}
 
 		object IEditedParameter.GetValue()
 		{
-			return EditedValue;
+			return editedValue;
 		}
 
 		public void SetValue(string value)
 		{
-			EditedValue = value;
+			editedValue = value;
 		}
 
 		public void Save()
 		{
-			StoredValue = EditedValue;
+			storedValue = editedValue;
 		}
 	}
 }
