@@ -480,10 +480,10 @@ namespace ParameterDispatcher
 
 		private void OpenPasswordStatusEvent(ParameterJobStatus status, PCMParameterDescription[] description, int count, int totalCount)
 		{
-			// Any status other than Succeeded or Responding ends the wait early, so the password
-			// loop can ask for the password again. A success is still reported through
+			// Any status other than Succeeded, Accessing or Responding ends the wait early, so the
+			// password loop can ask for the password again. A success is still reported through
 			// OpenPasswordJobReadyEvent.
-			if (status != ParameterJobStatus.Succeeded && status != ParameterJobStatus.Responding)
+			if (status != ParameterJobStatus.Succeeded && status != ParameterJobStatus.Accessing && status != ParameterJobStatus.Responding)
 			{
 				jobStatus = status;
 				jobDesc = description;
@@ -1203,7 +1203,7 @@ namespace ParameterDispatcher
 					}
 
 					// If the IED already has the chosen selection, nothing is written. The
-					// database is brought in line with the values just read.
+					// database is brought in line with the values just read and the session ends.
 					if (sgSelectionValue == pvalue.ToString())
 					{
 						string NSocaption = GetParentIEDNso(e.Nso).Caption;
@@ -1229,6 +1229,7 @@ namespace ParameterDispatcher
 			                    e.Nso.Dso.SetPropertyValue("IEDSelectedSG", propTableName, pvalue.ToString());
                         }
 
+						EndSession();
 						MessageBox.Show(SGChanged, caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
 						return;
 					}
@@ -1896,6 +1897,7 @@ namespace ParameterDispatcher
 			kernel = null;
 			settingGroupHash = null;
 			xmlParser = null;
+			mre.Close();
 		}
 		#endregion IDisposable Members       
 	}

@@ -65,8 +65,8 @@ namespace DRAVEVIO.PCM.Communication
 	}
 
 	/// <summary>
-	/// The link to one IED. A job gives one Responding status per parameter and then the ready
-	/// event; a job that fails, is stopped or finds no IED ends there.
+	/// The link to one IED. A job gives an Accessing status, one Responding status per parameter
+	/// and then the ready event; a job that fails, is stopped or finds no IED ends there.
 	/// </summary>
 	public class PCMCommunicationWrapper
 	{
@@ -148,6 +148,7 @@ namespace DRAVEVIO.PCM.Communication
 				RaiseReady(ParameterJobStatus.CommunicationError, description);
 				return;
 			}
+			RaiseStatus(ParameterJobStatus.Accessing, description, 0);
 			for (int i = 0; i < description.Length; i++)
 			{
 				Thread.Sleep(ied.ResponseDelay);

@@ -158,6 +158,7 @@ namespace DRAVEVIO.PCM.PCMInterfaces.Communication
 	{
 		Succeeded,
 		Failed,
+		Accessing,
 		Responding,
 		CommunicationError
 	}

@@ -120,9 +120,10 @@ namespace ParameterDispatcherTests
 			ExamplePlant plant = new ExamplePlant(iedType, storedPassword);
 			plant.Device.Parameters["F"] = identifier;
 			plant.Device.Password = 42;
+			plant.Device.ResponseDelay = 200;
 			Host host = new Host();
 
-			// A refused password would show the dialog.
+			// A refused password would show the dialog; the link's Accessing status is no refusal.
 			Answering(() => host.Dispatcher.BeginSession(plant.Ied));
 
 			host.Dispatcher.StartParameterReadJob(new PCMParameterDescription[] { new PCMParameterDescription("F") }, ParameterJobControl.Accessing);
@@ -274,6 +275,11 @@ namespace ParameterDispatcherTests
 			Assert.Equal("2", plant.Device.Parameters["1V150"]);
 			Assert.Equal("2", StoredValue(plant, "1V150"));
 			Assert.Equal("0", StoredValue(plant, "1V151"));
+
+			// The group that the IED already has is not written again, and the session still ends.
+			plant.Device.Parameters["V161"] = "";
+			Answering(() => host.Dispatcher.GetVerbs(plant.Function)[0].PCMVerbs[2].PerformClick(plant.Function), "Yes", "OK");
+			Assert.Equal("000", plant.Device.Parameters["V161"]);
 		}
 
 		[Fact]
