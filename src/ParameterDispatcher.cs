@@ -517,9 +517,8 @@ namespace ParameterDispatcher
 					{
 						if (settingGroupHash.Contains(pd.Name))
 						{
-							bool changed = false;
 							IPCMNavigatorStructureObject mso = iedNavigatorStructureObject.Kernel.Navigator.GetStructure(DataStructureType.Main).GetObject((Guid)settingGroupHash[pd.Name]);
-							changed = IsSettingGroupChanged(pd.Name, pd.Value.ToString(), mso);
+							bool changed = IsSettingGroupChanged(pd.Name, pd.Value.ToString(), mso);
 							// Update setting group value in To Properties
 							string propTableName = "PD_IEDValue";
 							if (!mso.Dso.HasPropertyTable(propTableName))
@@ -548,8 +547,7 @@ namespace ParameterDispatcher
 								// active group parameter.
 								if (!sgSelectionPath.StartsWith("030V") && !sgSelectionPath.StartsWith("30V"))
 								{
-									string activeSgSelectionPath = null;
-									activeSgSelectionPath = GetActiveSGSelectionAttributeName(mso);
+									string activeSgSelectionPath = GetActiveSGSelectionAttributeName(mso);
 
 									if (parameters.Contains(sgSelectionPath) && !parameters.Contains(activeSgSelectionPath))
 									{
@@ -783,7 +781,6 @@ namespace ParameterDispatcher
 		/// <returns>PCMVerbCollection object</returns>
 		public PCMVerbCollection GetVerbs(IPCMNavigatorStructureObject nso)
 		{
-			DateTime dtStart = DateTime.Now;
 			if (nso == null)
 				throw new PCMToolException(resourceManager.GetString("invalidNso"));
 
@@ -899,9 +896,7 @@ namespace ParameterDispatcher
 
 			// Create PCMVerbs
 			PCMVerbCollection pcmVerbs = new PCMVerbCollection();
-			PCMVerb root = null;
-
-			root = new PCMVerb(resourceManager.GetString("selectSG"));
+			PCMVerb root = new PCMVerb(resourceManager.GetString("selectSG"));
 			root.Popup += new PCMVerbEventHandler(RootVerb_Popup);
 			pcmVerbs.Add(root);
 
@@ -1877,9 +1872,8 @@ namespace ParameterDispatcher
 		/// <returns>String with the path for conpack root directory</returns>
 		private string GetConPackRootDirectory(IPCMNavigatorStructureObject nso)
 		{
-			string conPackDir = "";
 			//Get dll path 
-			conPackDir = Path.GetDirectoryName(Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
+			string conPackDir = Path.GetDirectoryName(Assembly.GetAssembly(nso.PCMObjectType.GetType()).Location);
 			// A tool installed under a "PCMFrame" folder inside the IED connectivity package moves
 			// up two levels to reach the package root. Any other location uses the folder that
 			// holds the assembly.
