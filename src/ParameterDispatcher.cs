@@ -1689,7 +1689,7 @@ namespace ParameterDispatcher
 
 			// -2 is only an initial value. Every path out of this method either returns -1 or
 			// overwrites it from the parameter.
-			int strSelectedSG = -2;
+			int selectedSG = -2;
 			try
 			{
 				if (editedparam == null)
@@ -1710,7 +1710,7 @@ namespace ParameterDispatcher
                        
 			try
 			{
-				strSelectedSG = Convert.ToInt32(editedparam.GetValue());
+				selectedSG = Convert.ToInt32(editedparam.GetValue());
 			}
 			catch
 			{
@@ -1722,7 +1722,7 @@ namespace ParameterDispatcher
 			{
 				// Only values 0 and 1 can pass this check. A negative parameter value still passes
 				// and gives a result of 0 or less.
-				if (strSelectedSG + 1 > 2)
+				if (selectedSG + 1 > 2)
 				{
 					//Parameter value out of range
 					return -1;
@@ -1730,7 +1730,7 @@ namespace ParameterDispatcher
 			}
 			catch { }
 
-			return strSelectedSG + 1;
+			return selectedSG + 1;
 		}
 
 		/// <summary>
@@ -1847,13 +1847,13 @@ namespace ParameterDispatcher
 			{
 				if (iedNavigatorStructureObject != null)
 				{
-					Type x = iedNavigatorStructureObject.PCMObjectType.GetType();
-					if (x != null)
+					Type objectType = iedNavigatorStructureObject.PCMObjectType.GetType();
+					if (objectType != null)
 					{
 						//Get the type of the tool classes and call the
 						//method GetActiveSettingGroupParameters in PCM Data
 						//Subject classes
-						settingGroupHash = (Hashtable)x.InvokeMember("GetActiveSettingGroupParameters", BindingFlags.InvokeMethod, null, iedNavigatorStructureObject.PCMObjectType, new object[] { iedNavigatorStructureObject });
+						settingGroupHash = (Hashtable)objectType.InvokeMember("GetActiveSettingGroupParameters", BindingFlags.InvokeMethod, null, iedNavigatorStructureObject.PCMObjectType, new object[] { iedNavigatorStructureObject });
 					}
 				}
 			}
