@@ -351,7 +351,7 @@ namespace ParameterDispatcher
 		/// </summary>
 		/// <param name="description"></param>
 		/// <param name="jobControl"></param>
-		public void StartParameterWriteJob(global::DRAVEVIO.PCM.PCMInterfaces.Communication.PCMParameterDescription[] description, ParameterJobControl jobControl)
+		public void StartParameterWriteJob(PCMParameterDescription[] description, ParameterJobControl jobControl)
 		{
 			if (GetActiveGroupParameters())
 			{
@@ -369,7 +369,7 @@ namespace ParameterDispatcher
 		/// </summary>
 		/// <param name="description"></param>
 		/// <param name="jobControl"></param>
-		public void StartParameterReadJob(global::DRAVEVIO.PCM.PCMInterfaces.Communication.PCMParameterDescription[] description, ParameterJobControl jobControl)
+		public void StartParameterReadJob(PCMParameterDescription[] description, ParameterJobControl jobControl)
 		{
             if (GetActiveGroupParameters())
             {
